@@ -34,10 +34,9 @@ namespace ConveyorTunnel.Data
             string proxyUser = "";
             string proxyPwd = "";
 
-            if (credentials != null)
+            if (credentials != null && !string.IsNullOrEmpty(proxyAddress))
             {
-                // The credential lookup uses the "Basic" scheme against the proxy address and runs
-                // before the empty-address check.
+                // The credential lookup uses the "Basic" scheme against the proxy address.
                 var cred = credentials.GetCredential(new UriBuilder(proxyAddress).Uri, "Basic");
 
                 if (cred != null)
@@ -71,6 +70,8 @@ namespace ConveyorTunnel.Data
         private int proxyPort;
         private string proxyUsername;
         private string proxyPassword;
+        private bool pendingNoDelay;
+        private LingerOption pendingLingerState;
 
         public void CreateProxyClient(string targetHost, int targetPort)
         {
@@ -83,6 +84,9 @@ namespace ConveyorTunnel.Data
                 proxyPassword);
             // This replaces any earlier wrappedClient without disposing it and always uses SOCKS5.
             wrappedClient = proxyClient.CreateConnection(targetHost, targetPort);
+            wrappedClient.NoDelay = pendingNoDelay;
+            if (pendingLingerState != null)
+                wrappedClient.LingerState = pendingLingerState;
             clientStatus = WrappedClientStatus.ProxiedConnected;
         }
 
@@ -132,10 +136,12 @@ namespace ConveyorTunnel.Data
             }
             set
             {
-                // Before a proxied connect, wrappedClient is null and the value is dropped. It is
-                // not applied after connecting.
+                // Before a proxied connect, wrappedClient is null and the value is kept until
+                // CreateProxyClient applies it.
                 if(wrappedClient != null)
                     wrappedClient.LingerState = value;
+                else
+                    pendingLingerState = value;
             }
         }
 
@@ -152,6 +158,8 @@ namespace ConveyorTunnel.Data
             {
                 if (wrappedClient != null)
                     wrappedClient.NoDelay = value;
+                else
+                    pendingNoDelay = value;
             }
         }
 
