@@ -2,7 +2,6 @@
 // until the server closes the connection.
 using System;
 using System.Net;
-using System.Net.Sockets;
 using ConveyorTunnel.Data;
 
 if (args.Length < 2)
@@ -16,7 +15,7 @@ using var client = new ProxiableTcpClient(
     args.Length > 3 ? int.Parse(args[3]) : 0,
     args.Length > 5 ? new NetworkCredential(args[4], args[5]) : null);
 client.Connect(args[0], int.Parse(args[1]));
-NetworkStream stream = client.GetStream();
+var stream = client.GetStream();
 Console.OpenStandardInput().CopyTo(stream);
 stream.CopyTo(Console.OpenStandardOutput());
 return 0;

@@ -82,7 +82,8 @@ namespace ConveyorTunnel.Data
                 proxyPort,
                 proxyUsername,
                 proxyPassword);
-            // This replaces any earlier wrappedClient without disposing it and always uses SOCKS5.
+            // Any earlier wrappedClient is disposed; this always uses SOCKS5.
+            wrappedClient?.Dispose();
             wrappedClient = proxyClient.CreateConnection(targetHost, targetPort);
             wrappedClient.NoDelay = pendingNoDelay;
             if (pendingLingerState != null)
