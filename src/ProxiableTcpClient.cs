@@ -174,13 +174,13 @@ namespace ConveyorTunnel.Data
             return wrappedClient?.GetStream();
         }
 
-        public void Connect(string iP, int targetServicePort)
+        public void Connect(string targetHost, int targetServicePort)
         {
             if(clientStatus == WrappedClientStatus.Direct)
-                wrappedClient.Connect(iP, targetServicePort);
+                wrappedClient.Connect(targetHost, targetServicePort);
             else
             {
-                CreateProxyClient(iP, targetServicePort);
+                CreateProxyClient(targetHost, targetServicePort);
                 clientStatus = WrappedClientStatus.ProxiedConnected;
             }
         }
